@@ -115,6 +115,10 @@ namespace sshCommand
                 // The slot must be cleared, because the reader thread blocks until orgReadLine is
                 // null before it publishes the next line.
                 orgReadLine = null;
+                // An empty line, such as the one a break key ends, is passed over, so that the
+                // switch above can report the break key.
+                if (recvStr == "")
+                    continue;
 
                 // 文字列整理
                 Console.Out.Flush();
@@ -733,6 +737,7 @@ namespace sshCommand
                     }
 
                     // ここから入力待ち・・・
+                LINE_WAIT:
                     do
                     {
                         // fConsoleOut is cleared while waiting for input. The send loop sets it
@@ -782,11 +787,13 @@ namespace sshCommand
                     switch (strara[0])
                     {
                         case Constants.SSH_ENV:
-                            // An environment setting changed after connecting is stored but never
-                            // sent, because env is written only once, before the loop. The same
-                            // recvStr is then sent again as the command.
+                            // An environment setting after connecting is sent to the shell as the
+                            // one before connecting is, and the wait for the next line goes on.
                             env = recvStr.Substring(strara[0].Length + 1);
-                            break;
+                            stdInStreamWriter.WriteLine(env);
+                            stdInStreamWriter.Flush();
+                            Thread.Sleep(200);
+                            goto LINE_WAIT;
                         case Constants.SSH_EXIT:
                         case "\x4": // Client側でBreak Key 受けた
                             OutBreakCode();
