@@ -138,6 +138,7 @@ namespace sshCommand
 
                     // 終了コマンドチェック
                     case Constants.SSH_EXIT:
+                    case "\x4": // 入力の終端
                         Console.Write(Constants.SSH_M_EXIT);
                         Console.Out.Flush();
                         orgReadLineThread.Abort();
@@ -193,7 +194,8 @@ namespace sshCommand
 
                     // サーバ側で実施する環境設定
                     case Constants.SSH_ENV:
-                        env = recvStr.Substring(strara[0].Length + 1);
+                        // A line with no argument sets an empty environment command.
+                        env = recvStr.Substring(Math.Min(recvStr.Length, strara[0].Length + 1));
                         break;
 
                     // それ以外はコマンドとして接続を開始する。
@@ -423,6 +425,9 @@ namespace sshCommand
                                     case 0x03: // Ctrl+c
                                         if (fBreak == true)
                                         {
+                                            // The key is consumed, so that the next passes poll
+                                            // the shell again until the end marker arrives.
+                                            orgReadChar = Constants.SETREADCHAR;
                                             Thread.Sleep(10);
                                             continue;
                                         }
@@ -603,6 +608,10 @@ namespace sshCommand
                                                 case 0x03: // Ctrl+c
                                                     if (fBreak == true)
                                                     {
+                                                        // The key is consumed, and j-- keeps it
+                                                        // from using up one output character.
+                                                        orgReadChar = Constants.SETREADCHAR;
+                                                        j--;
                                                         Thread.Sleep(10);
                                                         continue;
                                                     }
@@ -789,7 +798,7 @@ namespace sshCommand
                         case Constants.SSH_ENV:
                             // An environment setting after connecting is sent to the shell as the
                             // one before connecting is, and the wait for the next line goes on.
-                            env = recvStr.Substring(strara[0].Length + 1);
+                            env = recvStr.Substring(Math.Min(recvStr.Length, strara[0].Length + 1));
                             stdInStreamWriter.WriteLine(env);
                             stdInStreamWriter.Flush();
                             Thread.Sleep(200);
@@ -945,8 +954,11 @@ namespace sshCommand
                 }
 
                 // 改行か<Ctrl_C>,<Ctrl_Z>で一行をメインスレッドへ渡す。
+                // At the end of input each read returns -1, and the line "\x4", which ends the
+                // session, is passed on again whenever the slot is free.
                 switch (ai)
                 {
+                    case -1:
                     case 0x0a:
                     case 0x03:
                     case 0x1a:
@@ -956,7 +968,7 @@ namespace sshCommand
                         for(  ;orgReadLine != null ; )
                             Thread.Sleep(1);
 
-                        orgReadLine = recvStr;
+                        orgReadLine = (ai == -1) ? "\x4" : recvStr;
                         recvStr = "";
 
                         // <EOF>認識・・・

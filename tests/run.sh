@@ -135,6 +135,15 @@ test_break_key_before_connecting_stops() {
   ended && [ "$(cat "$t/out")" = $'\x041' ]
 }
 
+test_end_of_input_ends_session() {
+  login; send 'sshsetpassword %s\nsleep 1; echo done-$((2+2))\n' "$password"
+  exec 3>&-
+  expect 635 && ended && shows 'done-4' || return 1
+  finish; start
+  send 'sshseturl 127.0.0.1\n'; exec 3>&-
+  ended && [ "$(cat "$t/out")" = $'\x045' ]
+}
+
 passed=0 failed=0
 for name in $(declare -F | awk '$3 ~ /^test_/ {print $3}'); do
   start
