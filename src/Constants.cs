@@ -10,7 +10,7 @@ namespace sshCommand
     {
         public const string SSH_SETURL = "sshseturl";
         public const string SSH_SETPORT = "sshsetport";
-        public const string SSH_SETUSESRNAME = "sshsetusername";
+        public const string SSH_SETUSERNAME = "sshsetusername";
         public const string SSH_SETPASSWORD = "sshsetpassword";
         public const string SSH_SETPRIVATEKEY = "sshsetprivatekey";
         public const string SSH_SETPRIVATEKEYFN = "sshsetprivatekeyfn";

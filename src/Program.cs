@@ -165,7 +165,7 @@ namespace sshCommand
                         break;
 
                     // ユーザ名を受信
-                    case Constants.SSH_SETUSESRNAME:
+                    case Constants.SSH_SETUSERNAME:
                         username = strara[1];
                         break;
 
