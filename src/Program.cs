@@ -256,8 +256,7 @@ namespace sshCommand
                 return;
             }
 
-            TimeSpan TimeOp = new TimeSpan(0, 1, 0); // 1分だったら何かエラーでしょ？
-            connectionInfo.Timeout = TimeOp;
+            connectionInfo.Timeout = new TimeSpan(0, 1, 0); // 1分だったら何かエラーでしょ？
             try
             {
                 sshClient = new SshClient(connectionInfo);
@@ -326,7 +325,7 @@ namespace sshCommand
                     stdInStreamWriter.Flush();
                     // This pause lets the environment command reach the shell before the first
                     // user command is written.
-                    Thread.Sleep(200);
+                    Thread.Sleep(Constants.SENDWAIT_TIME);
                 }
             }
             catch (Exception)
@@ -801,7 +800,7 @@ namespace sshCommand
                             env = recvStr.Substring(Math.Min(recvStr.Length, strara[0].Length + 1));
                             stdInStreamWriter.WriteLine(env);
                             stdInStreamWriter.Flush();
-                            Thread.Sleep(200);
+                            Thread.Sleep(Constants.SENDWAIT_TIME);
                             goto LINE_WAIT;
                         case Constants.SSH_EXIT:
                         case "\x4": // Client側でBreak Key 受けた
@@ -821,8 +820,8 @@ namespace sshCommand
                             readno = (int)shellStream.Length;
                             if (readno > 0)
                             {
-                                char[] oztmpchar = new Char[readno];
-                                reader.Read(oztmpchar, 0, readno);
+                                tmpchar = new Char[readno];
+                                reader.Read(tmpchar, 0, readno);
                             }
                             // 実行準備出来たよ通知
                             Console.Write(Constants.SSH_M_START);
