@@ -341,8 +341,8 @@ namespace sshCommand
             // ここからコマンドの送信
             while (true)
             {
-                // fFirstCommand becomes false only after a real command in the input loop. An
-                // sshsetenv line leaves it true, so the banner prints again.
+                // fFirstCommand becomes false when the input loop takes a command, so the banner
+                // prints only before the first command.
                 if (fFirstCommand)
                 {
                     Console.WriteLine("");
@@ -554,19 +554,19 @@ namespace sshCommand
                                 i = strbf.IndexOf(Constants.SSH_COMMAND_END);
                                 if (i >= 0)
                                 {
-                                    int a_saki;
+                                    int deleteLength;
 
                                     // 最後まで読み終わったときの準備指示コマンド送信を検知したら、受信分を表示し、recieveの抜け出し
                                     // echo :ssh]end[改行を、;に変えると受取は;だけになる。
-                                    a_saki = DeleteEndCommandMessage(i, strbf);
-                                    if (a_saki <= 0)
+                                    deleteLength = DeleteEndCommandMessage(i, strbf);
+                                    if (deleteLength <= 0)
                                     {
                                         // 表示文字列はecho :ssh]end[+改行のみであった。
                                         strbf = strbf.Substring(0, i) + strbf.Substring(i + Constants.SSH_COMMAND_END.Length);
                                     }
                                     else
                                     {
-                                        strbf = strbf.Substring(0, i) + strbf.Substring(i + a_saki);
+                                        strbf = strbf.Substring(0, i) + strbf.Substring(i + deleteLength);
                                     }
 
                                     // 文字列読み込み文字列を破棄。
@@ -989,19 +989,19 @@ namespace sshCommand
         private static Int32 DeleteEndCommandMessage(Int32 loc, string str)
         {
             Int32 next, position, end;
-            string strara;
+            string endLine;
 
             /* この文字列と一致していたら検証終了 */
-            strara = Constants.SSH_COMMAND_END + "\r\n" ;
+            endLine = Constants.SSH_COMMAND_END + "\r\n" ;
 
             /* 開始位置を検索　合致していない*/
-            if ( ( (position = str.IndexOf(strara)) != loc)  )
+            if ( ( (position = str.IndexOf(endLine)) != loc)  )
                 return 0 ;
 
             /* 開始位置が行頭であることを確認している・・・ */
             if (loc == 0 || str[loc-1] =='\n')
             {
-                end = next = strara.Length;
+                end = next = endLine.Length;
 
                 /* 改行CR文字大丈夫？ */
                 next += position ;
